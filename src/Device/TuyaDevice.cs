@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Layer4Stack.DataProcessors;
-using Layer4Stack.ExtensionMethods;
 using Layer4Stack.Handlers.Interfaces;
 using Layer4Stack.Models;
 using Layer4Stack.Services.Interfaces;
@@ -162,9 +161,7 @@ namespace TuyaSmart.Device
             ProductId = deviceInfo["productId"];
             LocalKey = deviceInfo["localKey"];
             Version = version;
-            // Checks deviceInfo but reads the schema from productInfo; ProcessSchema below reads
-            // productInfo["schemaInfo"] unconditionally.
-            if (deviceInfo.ContainsKey("schemaInfo") && deviceInfo["schemaInfo"].ContainsKey("schema"))
+            if (productInfo.ContainsKey("schemaInfo") && productInfo["schemaInfo"].ContainsKey("schema"))
                 Schema = productInfo["schemaInfo"]["schema"];
             TuyaDeviceDataPoint.ProcessSchema(productInfo["schemaInfo"], TuyaDeviceDataPoints);
             ProcessInitialUpdates(deviceInfo);
@@ -172,6 +169,22 @@ namespace TuyaSmart.Device
             // Assigned last, so the device is fully set up before the setter starts TCP
             // monitoring.
             IpAddress = ipAddress;
+        }
+
+        internal TuyaDevice(TuyaDevices tuyaDevices, Dictionary<string, object> deviceInfo)
+            : this()
+        {
+            TuyaDevices = tuyaDevices;
+            Id = deviceInfo["devId"].ToString();
+            Name = (deviceInfo.ContainsKey("name") ? deviceInfo["name"].ToString().Trim() : string.Empty);
+            ProductId = deviceInfo["productId"].ToString();
+            LocalKey = deviceInfo["localKey"].ToString();
+            if (deviceInfo.ContainsKey("schemaInfo") && deviceInfo["schemaInfo"] is Dictionary<string, object> schemaInfo && schemaInfo.ContainsKey("schema"))
+            {
+                Schema = (List<Dictionary<string, object>>)schemaInfo["schema"];
+                TuyaDeviceDataPoint.ProcessSchema(schemaInfo, TuyaDeviceDataPoints);
+            }
+            ProcessInitialUpdates(deviceInfo);
         }
 
         private void ProcessInitialUpdates(Dictionary<string, dynamic> deviceInfo)
@@ -222,7 +235,7 @@ namespace TuyaSmart.Device
 
             var changesList = new Dictionary<string, object>();
             foreach (var pair in differences)
-                changesList.Add(pair.Item1.ToString(), pair.Item2);
+                changesList.Add(pair.Item1.ToString(), pair.Item3);
 
             var result = await SendCommand(changesList).ConfigureAwait(false);
 
