@@ -18,6 +18,7 @@ namespace TuyaSmart
     {
         private static string cloudEndUriTemplate = "https://a1.tuya[REGION].com/api.json";
         private static string hardwareEndUriTemplate = "https://a.gw.tuya[REGION].com/gw.json";
+        private static string mqttEndUriTemplate = "mqtt://m1.tuya[REGION].com:1883";
 
         internal TuyaClient SetCredentials(TuyaCredentials credentials)
         {
@@ -642,9 +643,7 @@ namespace TuyaSmart
         {
             if (!response.IsSuccessStatusCode)
             {
-                // Returns null for non-2xx statuses and parse failures, so callers that call
-                // IsSuccessful on the result will hit a NullReferenceException.
-                return null;
+                return ResponseMessage.GetErrorResponse("HttpError", $"{(int)response.StatusCode} {response.ReasonPhrase}");
             }
             try
             {
@@ -662,7 +661,7 @@ namespace TuyaSmart
                 }
                 var returnVal = new ResponseMessage(messageContent);
                 // The response must contain "success"; on failure it must also contain errorMsg
-                // and errorCode, or the exception path returns null.
+                // and errorCode, or the exception path returns an error response.
                 if (bool.Parse(responseData["success"].ToString()))
                 {
                     returnVal.SetSuccess(true);
@@ -681,7 +680,7 @@ namespace TuyaSmart
             {
                 Console.WriteLine("HandleResponse exception: " + ex.Message);
 
-                return null;
+                return ResponseMessage.GetErrorResponse("InvalidResponse", ex.Message);
             }
         }
 

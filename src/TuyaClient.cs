@@ -51,6 +51,7 @@ namespace TuyaSmart
         internal string Ecode { get; private set; }
         internal string RegionCode { get; private set; }
         internal string PartnerIdentity { get; private set; }
+        internal string MqttEndpointUri { get; private set; }
 
         private Func<TuyaClient, CancellationToken, Task<ResponseMessage>> LoginCallback { get; set; }
 
@@ -82,8 +83,9 @@ namespace TuyaSmart
             this.LoginCallback = LoginCallback;
             // The region text is placed directly into the host name; the endpoints are built once
             // and do not change when credentials change.
-            var cloudEndpointUri = cloudEndUriTemplate.Replace("[REGION]", region);
-            var hardwareEndpointUri = hardwareEndUriTemplate.Replace("[REGION]", region);
+            var cloudEndpointUri = (config.CloudEndpointTemplate ?? cloudEndUriTemplate).Replace("[REGION]", region);
+            var hardwareEndpointUri = (config.HardwareEndpointTemplate ?? hardwareEndUriTemplate).Replace("[REGION]", region);
+            this.MqttEndpointUri = (config.MqttEndpointTemplate ?? mqttEndUriTemplate).Replace("[REGION]", region);
             var cloudHttpClient = TuyaHttpClientFactory.GetInstance().GetDefaultClient(this.ClientConfig, new Uri(cloudEndpointUri));
             var hardwareHttpClient = TuyaHttpClientFactory.GetInstance().GetDefaultClient(this.ClientConfig, new Uri(hardwareEndpointUri));
             this.RequestToUriMap = new Dictionary<RequestMessage.RequestType, KeyValuePair<string, HttpClient>>();

@@ -1,0 +1,40 @@
+namespace TuyaSmart.Cloud.Model
+{
+    /// <summary>The answer to a cloud call: the raw JSON, success flag, result or error.</summary>
+    public class ResponseMessage
+    {
+        private readonly string rawJson;
+        private bool success;
+        private object result;
+        private string errorCode;
+        private string errorMsg;
+
+        public ResponseMessage(string rawJson)
+        {
+            this.rawJson = rawJson;
+        }
+
+        public static ResponseMessage GetErrorResponse(string errorCode, string errorMsg)
+        {
+            var response = new ResponseMessage(null);
+            response.SetSuccess(false);
+            response.SetErrorCode(errorCode);
+            response.SetErrorMsg(errorMsg);
+            return response;
+        }
+
+        public string GetRawJson() => rawJson;
+
+        public bool IsSuccessful() => success;
+        public void SetSuccess(bool success) => this.success = success;
+
+        public object GetResult() => result;
+        public void SetResult(object result) => this.result = result;
+
+        public string GetErrorCode() => errorCode;
+        public void SetErrorCode(string errorCode) => this.errorCode = errorCode;
+
+        public string GetErrorMsg() => errorMsg;
+        public void SetErrorMsg(string errorMsg) => this.errorMsg = errorMsg;
+    }
+}
