@@ -44,9 +44,7 @@ namespace TuyaSmart.Device
         /// <returns>hash code</returns>
         public override int GetHashCode()
         {
-            // The hash uses name and data, but Equals compares name and value, so two commands
-            // that are equal yet differ in data get different hashes.
-            return CommandName.GetHashCode() ^ CommandData.GetHashCode(); //Sort order not relevant
+            return CommandName.GetHashCode() ^ CommandValue.GetHashCode(); //Sort order not relevant
         }
 
         /// <summary>
@@ -178,9 +176,7 @@ namespace TuyaSmart.Device
                }
                else
                {
-                   // This is reference comparison on boxed objects, so equal boxed values still
-                   // count as different.
-                   if (priorValue != newValue)
+                   if (!Equals(priorValue, newValue))
                        ret.Add(new Tuple<int, object, object>(tuyaDeviceDataPoint.DataPointIndex, priorValue, newValue));
                }
             }
