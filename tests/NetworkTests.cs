@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using TuyaSmart.Device;
+using Xunit;
+
+namespace TuyaSmart.Tests
+{
+    [Collection("StandIn")]
+    public class NetworkTests
+    {
+        private const string Plug = "plug0000000000000001";
+        private const string Bulb = "bulb0000000000000001";
+
+        private static async Task<TuyaDevices> LoggedInDevices(string mqttEndpoint = "mqtt://127.0.0.1:1883")
+        {
+            var client = StandInFixture.NewClient(mqttEndpoint: mqttEndpoint);
+            await client.UserLogin();
+            return new TuyaDevices(client);
+        }
+
+        [Fact]
+        public async Task A_device_found_by_its_beacon_connects_reads_its_status_and_takes_a_command()
+        {
+            using var devices = await LoggedInDevices();
+            devices.AutoCreateDevices = true;
+            var start = DateTime.UtcNow;
+            var connected = new List<string>();
+            var changes = new List<Tuple<int, object, object>>();
+            devices.DeviceConnectionChangedEvent += (s, isConnected) => { lock (connected) connected.Add(((TuyaDevice)s).Id); };
+            devices.DeviceChangedEvent += (s, list) => { lock (changes) changes.AddRange(list); };
+
+            Assert.True(await StandInFixture.Until(() => devices.GetDeviceById(Plug)?.IsTcpOnline == true));
+            var plug = devices.GetDeviceById(Plug);
+            Assert.Equal("127.0.0.2", plug.IpAddress);
+            Assert.True(await StandInFixture.Until(() => plug.LastStatusUpdateTime > start));
+            Assert.Contains(Plug, connected);
+            Assert.Contains(changes, c => c.Item1 == 1);
+
+            var wanted = !(bool)plug.TuyaDeviceDataPoints[1].Value;
+            plug.TuyaDeviceDataPoints[1].ValueToSend = wanted;
+            Assert.Equal((true, 1), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
+            Assert.True(await StandInFixture.Until(() => Equals(plug.TuyaDeviceDataPoints[1].Value, wanted), 5));
+            Assert.Equal(wanted, (bool)fixtureDevice(Plug).Dps["1"]);
+        }
+
+        [Fact]
+        public async Task A_beacon_for_an_unknown_device_creates_nothing_without_AutoCreateDevices()
+        {
+            using var devices = await LoggedInDevices();
+            await Task.Delay(4500); // two beacon rounds
+            Assert.Equal(0, devices.GetDeviceCount());
+        }
+
+        [Fact]
+        public async Task A_MqttOnly_device_is_read_and_switched_through_the_broker()
+        {
+            using var devices = await LoggedInDevices();
+            // The cloud list, with a bright_value that the device does not have.
+            var deviceList = Newtonsoft.Json.Linq.JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson())["result"];
+            deviceList["devices"].Single(d => (string)d["devId"] == Bulb)["dps"]["22"] = 7;
+            await devices.SyncDevices(deviceList.ToString());
+            var bulb = devices.GetDeviceById(Bulb);
+            bulb.MqttOnly = true;
+            var changes = new List<Tuple<int, object, object>>();
+            devices.DeviceChangedEvent += (s, list) => { lock (changes) changes.AddRange(list); };
+
+            // The heartbeat asks for the status; the broker's answer corrects bright_value.
+            Assert.True(await StandInFixture.Until(() => changes.Any(c => c.Item1 == 22)));
+            Assert.True(bulb.IsMqttOnline);
+            Assert.False(bulb.IsTcpOnline);
+
+            var wanted = !(bool)bulb.TuyaDeviceDataPoints[20].Value;
+            bulb.TuyaDeviceDataPoints[20].ValueToSend = wanted;
+            Assert.Equal((true, 1), await bulb.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
+            Assert.True(await StandInFixture.Until(() => Equals(bulb.TuyaDeviceDataPoints[20].Value, wanted), 5));
+            Assert.Equal(wanted, (bool)fixtureDevice(Bulb).Dps["20"]);
+        }
+
+        [Fact]
+        public async Task With_the_broker_down_nothing_goes_through_it()
+        {
+            using var devices = await LoggedInDevices("mqtt://127.0.0.1:1884");
+            await devices.SyncDevices();
+            var bulb = devices.GetDeviceById(Bulb);
+            bulb.MqttOnly = true;
+            await Task.Delay(1500);
+            Assert.False(devices.TuyaNetwork.MqttConnected);
+            Assert.False(bulb.IsMqttOnline);
+            Assert.False(await devices.TuyaNetwork.MqttSend(Bulb, new byte[] { 1 }));
+            Assert.Equal((false, 0), await bulb.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.All));
+        }
+
+        private TuyaStandIn.DeviceState fixtureDevice(string id) => standIn.Cloud.Devices.Single(d => d.Id == id);
+
+        private readonly TuyaStandIn.StandIn standIn;
+
+        public NetworkTests(StandInFixture fixture)
+        {
+            standIn = fixture.StandIn;
+        }
+    }
+
+    public class FrameTests
+    {
+        [Fact]
+        public void Frames_round_trip_and_a_damaged_frame_is_refused()
+        {
+            var frame = TuyaNetwork.ConstructBuffer(TuyaNetwork.CreateUnencryptedPayload("{\"devId\":\"x\"}"), TuyaDeviceCommand.TcpStatus);
+            Assert.Equal(((int)TuyaDeviceCommand.TcpStatus, "{\"devId\":\"x\"}"), TuyaNetwork.DecodeDeviceData(frame));
+            Assert.Equal(new byte[] { 0, 0, 0x55, 0xAA }, frame.Take(4));
+            Assert.Equal(new byte[] { 0, 0, 0xAA, 0x55 }, frame.Skip(frame.Length - 4));
+
+            // A device's reply carries a return code before the payload.
+            var reply = TuyaNetwork.ConstructBuffer(new byte[4].Concat(Encoding.UTF8.GetBytes("{}")).ToArray(), TuyaDeviceCommand.TcpCommand);
+            Assert.Equal("{}", TuyaNetwork.DecodeDeviceData(reply).Item2);
+
+            foreach (var position in new[] { 0, 13, frame.Length - 6, frame.Length - 1 })
+            {
+                var damaged = (byte[])frame.Clone();
+                damaged[position] ^= 0x01;
+                Assert.Throws<ProtocolViolationException>(() => TuyaNetwork.DecodeDeviceData(damaged));
+            }
+        }
+
+        [Fact]
+        public void Encrypted_payloads_round_trip_only_with_the_same_key_and_version()
+        {
+            var payload = Encoding.UTF8.GetString(TuyaNetwork.CreateEncryptedPayload("{\"dps\":{\"1\":true}}", "0123456789abcdef", "3.1"));
+            Assert.StartsWith("3.1", payload);
+            Assert.Equal("{\"dps\":{\"1\":true}}", TuyaNetwork.DecryptDeviceData(payload, "0123456789abcdef", "3.1"));
+            Assert.Throws<ProtocolViolationException>(() => TuyaNetwork.DecryptDeviceData(payload, "fedcba9876543210", "3.1"));
+            Assert.Throws<ProtocolViolationException>(() => TuyaNetwork.DecryptDeviceData(payload, "0123456789abcdef", "2.1"));
+        }
+
+        [Fact]
+        public void The_data_processor_cuts_the_stream_into_whole_frames()
+        {
+            var first = TuyaNetwork.ConstructBuffer(Encoding.UTF8.GetBytes("{\"a\":1}"), TuyaDeviceCommand.TcpStatus);
+            var second = TuyaNetwork.ConstructBuffer(Encoding.UTF8.GetBytes("{\"b\":2}"), TuyaDeviceCommand.TcpStateChanged);
+            var stream = new byte[] { 9, 9 }.Concat(first).Concat(second).ToArray();
+            var processor = new TuyaDeviceDataProcessor(new TuyaDeviceMessageDataProcessorConfig());
+
+            var frames = processor.ProcessReceivedRawData(stream, first.Length + 10).ToList();
+            Assert.Equal(new[] { first }, frames);
+            frames = processor.ProcessReceivedRawData(stream.Skip(first.Length + 10).ToArray(), stream.Length - first.Length - 10).ToList();
+            Assert.Equal(new[] { second }, frames);
+        }
+    }
+}
