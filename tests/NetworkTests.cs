@@ -25,7 +25,8 @@ namespace TuyaSmart.Tests
         [Fact]
         public async Task A_device_found_by_its_beacon_connects_reads_its_status_and_takes_a_command()
         {
-            using var devices = await LoggedInDevices();
+            // No broker: everything goes over TCP.
+            using var devices = await LoggedInDevices("mqtt://127.0.0.1:1884");
             devices.AutoCreateDevices = true;
             var start = DateTime.UtcNow;
             var connected = new List<string>();
@@ -45,6 +46,10 @@ namespace TuyaSmart.Tests
             Assert.Equal((true, 1), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
             Assert.True(await StandInFixture.Until(() => Equals(plug.TuyaDeviceDataPoints[1].Value, wanted), 5));
             Assert.Equal(wanted, (bool)fixtureDevice(Plug).Dps["1"]);
+
+            // Gone from the cloud list, but its status is fresh: it stays.
+            Assert.True((await devices.SyncDevices("{\"devices\": []}")).success);
+            Assert.Same(plug, devices.GetDeviceById(Plug));
         }
 
         [Fact]
