@@ -180,8 +180,16 @@ namespace Layer4Stack.Services
         public void Disconnect()
         {
             // Closing the socket ends Receive, which reports the disconnection.
-            tcpClient?.Client?.Shutdown(SocketShutdown.Both);
-            tcpClient?.Close();
+            var client = tcpClient;
+            try
+            {
+                client?.Client?.Shutdown(SocketShutdown.Both);
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            {
+                // already closed by the peer
+            }
+            client?.Close();
         }
     }
 }
