@@ -83,28 +83,25 @@ await Step("Devices and data points", async () => string.Join(Environment.NewLin
         $"{Environment.NewLine}  dp {p.DataPointIndex} {p.Code} ({p.DataPointType}) = {p.Value}" +
         (p.Commands.Count > 0 ? " commands: " + string.Join("/", p.Commands.Select(c => $"{c.CommandName}={c.CommandValue}")) : ""))))));
 
-var plug = devices.GetDeviceById("plug0000000000000001");
-await Step("Switch the plug over TCP", async () =>
+async Task<string> Toggle(TuyaDevice device, int index)
 {
-    var dataPoint = plug.TuyaDeviceDataPoints[1];
+    var dataPoint = device.TuyaDeviceDataPoints[index];
     var wanted = !(bool)dataPoint.Value;
     dataPoint.ValueToSend = wanted;
-    var (sent, count) = await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed);
+    var (sent, count) = await device.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed);
     var confirmed = await WaitFor(() => Equals(dataPoint.Value, wanted), 5);
-    return $"sent={sent} data points={count}; device now reports switch_1={dataPoint.Value} (confirmed={confirmed})";
-});
+    return $"sent={sent} data points={count}; device now reports {dataPoint.Code}={dataPoint.Value} (confirmed={confirmed})";
+}
+
+var plug = devices.GetDeviceById("plug0000000000000001");
+await Step("Switch the plug over TCP", () => Toggle(plug, 1));
 
 var bulb = devices.GetDeviceById("bulb0000000000000001");
 await Step("Switch the bulb through the broker (MqttOnly)", async () =>
 {
     bulb.MqttOnly = true;
     await WaitFor(() => bulb.IsMqttOnline, 15);
-    var dataPoint = bulb.TuyaDeviceDataPoints[20];
-    var wanted = !(bool)dataPoint.Value;
-    dataPoint.ValueToSend = wanted;
-    var (sent, count) = await bulb.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed);
-    var confirmed = await WaitFor(() => Equals(dataPoint.Value, wanted), 5);
-    return $"mqtt online={bulb.IsMqttOnline} tcp={bulb.IsTcpOnline} sent={sent}; device now reports switch_led={dataPoint.Value} (confirmed={confirmed})";
+    return $"mqtt online={bulb.IsMqttOnline} tcp={bulb.IsTcpOnline} " + await Toggle(bulb, 20);
 });
 
 var cache = Path.Combine(Path.GetTempPath(), "tuya-example-devices.bin");
