@@ -67,11 +67,11 @@ namespace TuyaSmart.Tests
             // The cloud list, with a bright_value that the device does not have.
             var deviceList = Newtonsoft.Json.Linq.JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson())["result"];
             deviceList["devices"].Single(d => (string)d["devId"] == Bulb)["dps"]["22"] = 7;
+            var changes = new List<Tuple<int, object, object>>();
+            devices.DeviceChangedEvent += (s, list) => { lock (changes) changes.AddRange(list); };
             await devices.SyncDevices(deviceList.ToString());
             var bulb = devices.GetDeviceById(Bulb);
             bulb.MqttOnly = true;
-            var changes = new List<Tuple<int, object, object>>();
-            devices.DeviceChangedEvent += (s, list) => { lock (changes) changes.AddRange(list); };
 
             // The heartbeat asks for the status; the broker's answer corrects bright_value.
             Assert.True(await StandInFixture.Until(() => changes.Any(c => c.Item1 == 22)));
