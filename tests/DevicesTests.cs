@@ -85,10 +85,16 @@ namespace TuyaSmart.Tests
             var client = StandInFixture.NewClient();
             await client.UserLogin();
             using var devices = new TuyaDevices(client);
-            Assert.True((await devices.SyncDevices()).success);
+            var result = await devices.SyncDevices();
+            Assert.True(result.success);
             var bulb = devices.GetDeviceById("bulb0000000000000001");
             Assert.Equal("Hall bulb", bulb.Name);
             Assert.Equal(TuyaDeviceDataPointTypeEnum.Command, bulb.TuyaDeviceDataPoints[25].DataPointType);
+
+            using var fromRawJson = new TuyaDevices(client);
+            Assert.True((await fromRawJson.SyncDevices(result.rawJson)).success);
+            Assert.Equal(devices.GetDeviceIds().OrderBy(id => id), fromRawJson.GetDeviceIds().OrderBy(id => id));
+            Assert.Equal("Hall bulb", fromRawJson.GetDeviceById("bulb0000000000000001").Name);
         }
 
         [Fact]

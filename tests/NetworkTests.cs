@@ -65,7 +65,7 @@ namespace TuyaSmart.Tests
         {
             using var devices = await LoggedInDevices();
             // The cloud list, with a bright_value that the device does not have.
-            var deviceList = Newtonsoft.Json.Linq.JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson())["result"];
+            var deviceList = Newtonsoft.Json.Linq.JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson());
             deviceList["devices"].Single(d => (string)d["devId"] == Bulb)["dps"]["22"] = 7;
             var changes = new List<Tuple<int, object, object>>();
             devices.DeviceChangedEvent += (s, list) => { lock (changes) changes.AddRange(list); };

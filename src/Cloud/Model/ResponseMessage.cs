@@ -1,3 +1,5 @@
+using Newtonsoft.Json.Linq;
+
 namespace TuyaSmart.Cloud.Model
 {
     /// <summary>The answer to a cloud call: the raw JSON, success flag, result or error.</summary>
@@ -23,7 +25,8 @@ namespace TuyaSmart.Cloud.Model
             return response;
         }
 
-        public string GetRawJson() => rawJson;
+        /// <summary>The JSON of the result (what TuyaDevices.SyncDevices(string) reads), or the whole answer when it has none.</summary>
+        public string GetRawJson() => rawJson == null ? null : JObject.Parse(rawJson)["result"]?.ToString() ?? rawJson;
 
         public bool IsSuccessful() => success;
         public void SetSuccess(bool success) => this.success = success;
