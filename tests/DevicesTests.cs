@@ -183,6 +183,11 @@ namespace TuyaSmart.Tests
             // The reported value no longer waits.
             dataPoints[3].ProcessUpdate(null, "colour");
             Assert.Equal((false, "colour", "colour"), dataPoints[3].GetChange(null));
+
+            // So does a number set as an int, once the device reports it (as a long).
+            dataPoints[2].ValueToSend = 730;
+            dataPoints[2].ProcessUpdate(null, "730");
+            Assert.Null(dataPoints.GetChanges(null, TuyaDeviceApplyDataPointsEnum.Changed));
         }
 
         [Fact]

@@ -115,7 +115,9 @@ namespace TuyaSmart.Device
             }
             var oldValue = Value;
             Value = newValue;
-            if (Equals(ValueToSend, newValue))
+            // A pending number of any numeric type matches the long that a reported value becomes.
+            if (Equals(ValueToSend, newValue) || newValue is long number
+                && Type.GetTypeCode(ValueToSend?.GetType()) is >= TypeCode.SByte and <= TypeCode.Decimal && Convert.ToDecimal(ValueToSend) == number)
                 ValueToSend = null;
             return (!Equals(oldValue, newValue), oldValue, newValue);
         }
