@@ -114,10 +114,15 @@ namespace TuyaSmart.Tests
         [Fact]
         public void Frames_round_trip_and_a_damaged_frame_is_refused()
         {
-            var frame = TuyaNetwork.ConstructBuffer(TuyaNetwork.CreateUnencryptedPayload("{\"devId\":\"x\"}"), TuyaDeviceCommand.TcpStatus);
-            Assert.Equal(((int)TuyaDeviceCommand.TcpStatus, "{\"devId\":\"x\"}"), TuyaNetwork.DecodeDeviceData(frame));
-            Assert.Equal(new byte[] { 0, 0, 0x55, 0xAA }, frame.Take(4));
-            Assert.Equal(new byte[] { 0, 0, 0xAA, 0x55 }, frame.Skip(frame.Length - 4));
+            // Known answers of the protocol, for the local key 0123456789abcdef.
+            const string json = "{\"devId\":\"plug0000000000000001\",\"dps\":{\"1\":true},\"t\":\"1700000000\"}";
+            const string data = "JytwhWLXzBsCQLUJVPVHzsWCBkNQYZLA1n2Wd/LIFIxB+473CnCie5On50/+dUJj+WRcJbb6ipv75B5N1NHzMA7+pIoAkdqllaOngP4TvQ4=";
+            Assert.Equal("3.10cd091c5bb6e8b63" + data, Encoding.UTF8.GetString(TuyaNetwork.CreateEncryptedPayload(json, "0123456789abcdef", "3.1")));
+            Assert.Equal("2.15374d26a88c305e5" + data, Encoding.UTF8.GetString(TuyaNetwork.CreateEncryptedPayload(json, "0123456789abcdef", "2.1")));
+            var frame = Convert.FromHexString("000055aa000000010000000700000087332e31306364303931633562623665386236334a79747768574c587a427343514c554a565056487a735743426b4e51595a4c41316e3257642f4c49464978422b343733436e436965354f6e35302f2b64554a6a2b5752634a626236697076373542354e314e487a4d41372b70496f416b64716c6c614f6e675034547651343d254b6f570000aa55");
+            var (command, payload) = TuyaNetwork.DecodeDeviceData(frame);
+            Assert.Equal((int)TuyaDeviceCommand.TcpCommand, command);
+            Assert.Equal(json, TuyaNetwork.DecryptDeviceData(payload, "0123456789abcdef", "3.1"));
 
             // A device's reply carries a return code before the payload.
             var reply = TuyaNetwork.ConstructBuffer(new byte[4].Concat(Encoding.UTF8.GetBytes("{}")).ToArray(), TuyaDeviceCommand.TcpCommand);

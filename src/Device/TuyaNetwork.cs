@@ -129,11 +129,11 @@ namespace TuyaSmart.Device
             }
         }
 
-        /// <summary>The first 16 hex characters of MD5(version || data || local key).</summary>
+        /// <summary>Hex characters 8 to 23 of MD5("data=" + data + "||lpv=3.1||" + local key); the broker's 2.1 has "||pv=2.1||".</summary>
         private static string Signature(string data, string localKey, string version)
         {
-            return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(version + "||" + data + "||" + localKey)))
-                .Substring(0, 16).ToLowerInvariant();
+            return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes("data=" + data + (version == "2.1" ? "||pv=" : "||lpv=") + version + "||" + localKey)))
+                .Substring(8, 16).ToLowerInvariant();
         }
 
         private static uint Crc32(byte[] data, int length)
