@@ -164,6 +164,7 @@ namespace TuyaSmart.Device
             {
                 IFormatter formatter = new BinaryFormatter();
                 formatter.Context = new StreamingContext(StreamingContextStates.Persistence, this);
+                formatter.Binder = new CacheBinder();
                 List<string> loadedIds = new List<string>();
                 lock (idToDevice)
                 {
@@ -621,6 +622,38 @@ namespace TuyaSmart.Device
             }
         }
         #endregion
+
+        /// <summary>
+        /// Lets LoadDevices read only the types that SaveDevices writes: this library's own,
+        /// and the numbers, strings, dates and generic collections of the core library.
+        /// </summary>
+        sealed class CacheBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!IsCacheType(type))
+                {
+                    throw new SerializationException("Type not allowed in the device cache: " + type);
+                }
+                return type;
+            }
+
+            static bool IsCacheType(Type type)
+            {
+                if (type.HasElementType)
+                {
+                    return IsCacheType(type.GetElementType());
+                }
+                if (type.IsGenericType && !type.GetGenericArguments().All(IsCacheType))
+                {
+                    return false;
+                }
+                return type.Assembly == typeof(TuyaDevices).Assembly
+                    || type.IsPrimitive || type == typeof(object) || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
+                    || type.IsGenericType && type.Namespace == "System.Collections.Generic" && type.Assembly == typeof(object).Assembly;
+            }
+        }
 
         #region singleton instance
         private static readonly Lazy<TuyaDevices> lazy =
