@@ -64,6 +64,11 @@ namespace TuyaSmart.Tests
             Assert.Equal(new[] { "lamp2" }, removed);
             Assert.Null(devices.GetDeviceById("lamp2"));
             Assert.Equal(2, synchronized);
+
+            // A product that the cloud does not know: the device is made from its own schema.
+            result = await devices.SyncDevices(RawJson("lamp1", "lamp3").Replace("bulbproduct00001", "goneproduct00001"));
+            Assert.True(result.success);
+            Assert.Equal(5, devices.GetDeviceById("lamp3").TuyaDeviceDataPoints.Count);
         }
 
         [Theory]

@@ -27,13 +27,24 @@ namespace TuyaSmart.Tests
         {
             // No broker: everything goes over TCP.
             using var devices = await LoggedInDevices("mqtt://127.0.0.1:1884");
-            devices.AutoCreateDevices = true;
             var start = DateTime.UtcNow;
             var connected = new List<string>();
             var changes = new List<Tuple<int, object, object>>();
             devices.DeviceConnectionChangedEvent += (s, isConnected) => { lock (connected) connected.Add(((TuyaDevice)s).Id); };
             devices.DeviceChangedEvent += (s, list) => { lock (changes) changes.AddRange(list); };
 
+            // While the plug is in another account, its beacons make nothing; once it is back, the next one does.
+            fixtureDevice(Plug).Owner = "other@example.com";
+            try
+            {
+                devices.AutoCreateDevices = true;
+                await Task.Delay(4500);
+                Assert.Null(devices.GetDeviceById(Plug));
+            }
+            finally
+            {
+                fixtureDevice(Plug).Owner = "user@example.com";
+            }
             Assert.True(await StandInFixture.Until(() => devices.GetDeviceById(Plug)?.IsTcpOnline == true));
             var plug = devices.GetDeviceById(Plug);
             Assert.Equal("127.0.0.2", plug.IpAddress);

@@ -531,13 +531,30 @@ namespace TuyaSmart.Device
             }
 
             var cloudResponse = await TuyaClient.GetDeviceReferenceInfoList(productKey).ConfigureAwait(false);
-            var productInfoResult = (List<Dictionary<string, object>>)cloudResponse.GetResult();
-            return (productInfoResult)[0];
+            var productInfoResult = cloudResponse.GetResult() as List<Dictionary<string, object>>;
+            return productInfoResult?.FirstOrDefault();
         }
 
         async Task UpdateProductInfos(string productKey, Task<Dictionary<string, object>> task)
         {
-            var result = await task.ConfigureAwait(false);
+            Dictionary<string, object> result = null;
+            try
+            {
+                result = await task.ConfigureAwait(false);
+            }
+            catch
+            {
+                // the caller that awaits the task sees the error
+            }
+            if (result == null)
+            {
+                // not kept, so that the next request asks the cloud again
+                lock (productInfosTasks)
+                {
+                    productInfosTasks.Remove(productKey);
+                }
+                return;
+            }
             lock (productInfos)
             {
                 productInfos[productKey] = result;
@@ -590,7 +607,24 @@ namespace TuyaSmart.Device
 
         async Task UpdateDeviceInfos(string gwId, Task<Dictionary<string, object>> task)
         {
-            var result = await task.ConfigureAwait(false);
+            Dictionary<string, object> result = null;
+            try
+            {
+                result = await task.ConfigureAwait(false);
+            }
+            catch
+            {
+                // the caller that awaits the task sees the error
+            }
+            if (result == null)
+            {
+                // not kept, so that the next request asks the cloud again
+                lock (deviceInfosTasks)
+                {
+                    deviceInfosTasks.Remove(gwId);
+                }
+                return;
+            }
             lock (deviceInfos)
             {
                 deviceInfos[gwId] = result;
