@@ -54,9 +54,11 @@ namespace TuyaSmart.Tests
 
             var wanted = !(bool)plug.TuyaDeviceDataPoints[1].Value;
             plug.TuyaDeviceDataPoints[1].ValueToSend = wanted;
-            Assert.Equal((true, 1), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
+            // Sent from a machine that is not on UTC, the command still carries the epoch time.
+            Assert.Equal((true, 1), await StandInFixture.InTimeZone("Asia/Tokyo", () => plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed)));
             Assert.True(await StandInFixture.Until(() => Equals(plug.TuyaDeviceDataPoints[1].Value, wanted), 5));
             Assert.Equal(wanted, (bool)fixtureDevice(Plug).Dps["1"]);
+            Assert.InRange(fixtureDevice(Plug).LastCommandTime - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), -60, 60);
 
             // Gone from the cloud list, but its status is fresh: it stays.
             Assert.True((await devices.SyncDevices("{\"devices\": []}")).success);
@@ -91,9 +93,10 @@ namespace TuyaSmart.Tests
 
             var wanted = !(bool)bulb.TuyaDeviceDataPoints[20].Value;
             bulb.TuyaDeviceDataPoints[20].ValueToSend = wanted;
-            Assert.Equal((true, 1), await bulb.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
+            Assert.Equal((true, 1), await StandInFixture.InTimeZone("Asia/Tokyo", () => bulb.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed)));
             Assert.True(await StandInFixture.Until(() => Equals(bulb.TuyaDeviceDataPoints[20].Value, wanted), 5));
             Assert.Equal(wanted, (bool)fixtureDevice(Bulb).Dps["20"]);
+            Assert.InRange(fixtureDevice(Bulb).LastCommandTime - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), -60, 60);
         }
 
         [Fact]

@@ -36,6 +36,23 @@ namespace TuyaSmart.Tests
                 new TuyaCredentials(email, password, countryCode), config, null);
         }
 
+        /// <summary>Runs the action with the process's local time zone set to the given one.</summary>
+        public static async Task<T> InTimeZone<T>(string zone, Func<Task<T>> action)
+        {
+            var saved = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                return await action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", saved);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         public static async Task<bool> Until(Func<bool> condition, int seconds = 15)
         {
             for (var i = 0; i < seconds * 20 && !condition(); i++)

@@ -604,7 +604,7 @@ namespace TuyaSmart.Device
         {
             var jsonObj = new Dictionary<string, object>
             {
-                ["t"] = (DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds.ToString("0"),
+                ["t"] = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds.ToString("0"),
                 ["devId"] = Id,
                 ["dps"] = dps,
                 ["uid"] = ""
@@ -622,7 +622,7 @@ namespace TuyaSmart.Device
             var jsonObj = new Dictionary<string, object>
             {
                 ["protocol"] = protocol,
-                ["t"] = (DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds.ToString("0"),
+                ["t"] = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds.ToString("0"),
                 ["data"] = data
             };
             var jsonPayload = JsonConvert.SerializeObject(jsonObj);

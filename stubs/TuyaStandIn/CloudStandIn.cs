@@ -19,6 +19,8 @@ namespace TuyaStandIn
     {
         public JObject Info;
         public JObject Dps;
+        /// <summary>The epoch time stamp ("t") of the last command, which a device holds against its own clock.</summary>
+        public long LastCommandTime;
 
         public string Id => (string)Info["devId"];
 

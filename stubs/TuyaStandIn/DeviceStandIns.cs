@@ -143,6 +143,7 @@ namespace TuyaStandIn
                 case TuyaDeviceCommand.TcpCommand:
                     var message = JObject.Parse(TuyaNetwork.DecryptDeviceData(payload, (string)device.Info["localKey"], TcpVersion));
                     Reply(stream, new byte[0], TuyaDeviceCommand.TcpCommand);
+                    Stamp(device, message);
                     if ((string)message["devId"] == device.Id)
                         Apply(device, (JObject)message["dps"]);
                     break;
@@ -155,6 +156,12 @@ namespace TuyaStandIn
             var frame = TuyaNetwork.ConstructBuffer(new byte[4].Concat(payload).ToArray(), command);
             lock (stream)
                 stream.Write(frame, 0, frame.Length);
+        }
+
+        private static void Stamp(DeviceState device, JObject message)
+        {
+            device.LastCommandTime = (long)message["t"];
+            Console.WriteLine("Device {0}: command stamped {1:u}", device.Id, DateTimeOffset.FromUnixTimeSeconds(device.LastCommandTime));
         }
 
         /// <summary>Applies the data points the device has, and pushes the change on TCP and the broker.</summary>
@@ -218,6 +225,7 @@ namespace TuyaStandIn
                             PublishStatus(device, (JObject)device.Dps.DeepClone(), null);
                         break;
                     case 5:
+                        Stamp(device, message);
                         Apply(device, (JObject)message["data"]["dps"]);
                         break;
                 }
