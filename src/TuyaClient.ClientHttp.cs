@@ -633,9 +633,13 @@ namespace TuyaSmart
             {
                 return await this.HandleResponse(request, response).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 return ResponseMessage.GetErrorResponse("Exception", ex.Message);
+            }
+            finally
+            {
+                response.Dispose();
             }
         }
 
@@ -676,7 +680,7 @@ namespace TuyaSmart
 
                 return returnVal;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 Console.WriteLine("HandleResponse exception: " + ex.Message);
 

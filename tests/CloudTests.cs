@@ -101,6 +101,11 @@ namespace TuyaSmart.Tests
 
             var unreadable = await client.HandleResponse(request, new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("<html>") });
             Assert.False(unreadable.IsSuccessful());
+
+            // A cancelled request is not turned into an error answer.
+            var cancelled = new RequestMessage(new CancellationToken(true));
+            await Assert.ThrowsAnyAsync<System.OperationCanceledException>(() =>
+                client.HandleResponse(cancelled, new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"success\": true}") }));
         }
     }
 }
