@@ -557,26 +557,33 @@ namespace TuyaSmart
                 {
                     var valueStr = value.ToString();
                     // Values are checked through their string form, so a string value that merely
-                    // starts with a bracket or brace is also parsed as JSON and throws if it is
-                    // not valid.
-                    if (valueStr.StartsWith("[", StringComparison.InvariantCulture))
+                    // starts with a bracket or brace is also tried as JSON; if it is not valid, it
+                    // stays the string it was.
+                    try
                     {
-                        // List<Map> if str contains :{}  otherwise List<Object>
-                        if (StringContainsCharacterOutsideOfQuotes(valueStr, ':'))
+                        if (valueStr.StartsWith("[", StringComparison.InvariantCulture))
+                        {
+                            // List<Map> if str contains :{}  otherwise List<Object>
+                            if (StringContainsCharacterOutsideOfQuotes(valueStr, ':'))
+                            {
+                                jsonDictionary[key] = ExpandJson(
+                                    JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(valueStr));
+                            }
+                            else
+                            {
+                                jsonDictionary[key] =
+                                    JsonConvert.DeserializeObject<List<object>>(valueStr);
+                            }
+                        }
+                        else if (valueStr.StartsWith("{", StringComparison.InvariantCulture))
                         {
                             jsonDictionary[key] = ExpandJson(
-                                JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(valueStr));
-                        }
-                        else
-                        {
-                            jsonDictionary[key] =
-                                JsonConvert.DeserializeObject<List<object>>(valueStr);
+                                JsonConvert.DeserializeObject<Dictionary<string, object>>(valueStr));
                         }
                     }
-                    else if (valueStr.StartsWith("{", StringComparison.InvariantCulture))
+                    catch (JsonException)
                     {
-                        jsonDictionary[key] = ExpandJson(
-                            JsonConvert.DeserializeObject<Dictionary<string, object>>(valueStr));
+                        // a plain string
                     }
                 }
             }

@@ -30,7 +30,7 @@ namespace TuyaSmart.Tests
             {
                 devices = ids.Select(id => new
                 {
-                    devId = id, name = " Lamp " + id, productId = "bulbproduct00001", localKey = "0123456789abcdef", isOnline = false,
+                    devId = id, name = "[Hall] Lamp " + id + " ", productId = "bulbproduct00001", localKey = "0123456789abcdef", isOnline = false,
                     dps = new Dictionary<string, object> { ["1"] = true, ["2"] = 200, ["3"] = "white", ["4"] = "ff0000", ["5"] = "" },
                     schemaInfo = Schema
                 })
@@ -53,7 +53,7 @@ namespace TuyaSmart.Tests
             Assert.Equal(new[] { "lamp1", "lamp2" }, added.OrderBy(id => id));
             Assert.Equal(2, devices.GetDeviceCount());
             var lamp = devices.GetDeviceById("lamp1");
-            Assert.Equal("Lamp lamp1", lamp.Name);
+            Assert.Equal("[Hall] Lamp lamp1", lamp.Name);
             Assert.Equal(5, lamp.TuyaDeviceDataPoints.Count);
             Assert.Equal(true, lamp.TuyaDeviceDataPoints[1].Value);
             Assert.Equal(200L, lamp.TuyaDeviceDataPoints[2].Value);
