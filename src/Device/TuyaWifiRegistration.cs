@@ -109,7 +109,7 @@ namespace TuyaSmart.Device
                                 var endpoint = new IPEndPoint(IPAddress.Broadcast, UdpWifiConfigurationPort);
                                 await udpClient.SendAsync(data, data.Length, endpoint).ConfigureAwait(false);
                             }
-                            catch (IOException ioe)
+                            catch (Exception ioe) when (ioe is IOException || ioe is SocketException)
                             {
                                 // A failure on one interface is recorded and the next interface is
                                 // still tried; only the last such failure is rethrown after the
@@ -222,7 +222,7 @@ namespace TuyaSmart.Device
                                 await Task.Delay(2000).ConfigureAwait(false);
                             totalAttemps += attemptCount;
                         }
-                        catch (IOException ioe)
+                        catch (Exception ioe) when (ioe is IOException || ioe is SocketException)
                         {
                             RegistrationLogLine?.Invoke(this, "RegisterSmartLink IOException: " + ioe );
                         }
