@@ -140,8 +140,14 @@ namespace TuyaSmart.Device
                 {
                     formatter.Serialize(saveToStream, serialVersionUID);
                     formatter.Serialize(saveToStream, idToDevice);
-                    formatter.Serialize(saveToStream, deviceInfos);
-                    formatter.Serialize(saveToStream, productInfos);
+                    lock (deviceInfos)
+                    {
+                        formatter.Serialize(saveToStream, deviceInfos);
+                    }
+                    lock (productInfos)
+                    {
+                        formatter.Serialize(saveToStream, productInfos);
+                    }
                     return idToDevice.Count;
                 }
             }
@@ -176,8 +182,14 @@ namespace TuyaSmart.Device
                     var deviceInfosTemp = (Dictionary<string, Dictionary<string, object>>)formatter.Deserialize(loadFromStream);
                     var productInfosTemp = (Dictionary<string, Dictionary<string, object>>)formatter.Deserialize(loadFromStream);
                     idToDevice.ClearAndAddRange(idToDeviceTemp);
-                    deviceInfos.ClearAndAddRange(deviceInfosTemp);
-                    productInfos.ClearAndAddRange(productInfosTemp);
+                    lock (deviceInfos)
+                    {
+                        deviceInfos.ClearAndAddRange(deviceInfosTemp);
+                    }
+                    lock (productInfos)
+                    {
+                        productInfos.ClearAndAddRange(productInfosTemp);
+                    }
 
                     foreach (TuyaDevice device in idToDevice.Values)
                     {
@@ -373,7 +385,10 @@ namespace TuyaSmart.Device
                     }
                     device.Value.LocalKey = cloudDevices[device.Key]["localKey"];
                     device.Value.IsMqttOnline = cloudDevices[device.Key]["isOnline"];
-                    deviceInfos[device.Key] = cloudDevices[device.Key];
+                    lock (deviceInfos)
+                    {
+                        deviceInfos[device.Key] = cloudDevices[device.Key];
+                    }
                 }
             }
 
