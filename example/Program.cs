@@ -71,7 +71,7 @@ devices.DeviceChangedEvent += (sender, changes) => Console.WriteLine($"event: {(
 await Step("Sync devices", async () =>
 {
     var result = await devices.SyncDevices();
-    return $"success={result.success}, devices={result.oldCount}, added={result.newCount}";
+    return $"success={result.success}, devices before={result.oldCount}, added={result.newCount}, now={devices.GetDeviceCount()}";
 });
 await Step("Discovery and TCP link", async () =>
 {

@@ -226,10 +226,13 @@ namespace TuyaSmart.Device
         /// <param name="Id">A per device unique identificator.</param>
         public TuyaDevice GetDeviceById(string Id)
         {
-            if (idToDevice.ContainsKey(Id))
-                return idToDevice[Id];
-            else
-                return null;
+            lock (idToDevice)
+            {
+                if (idToDevice.ContainsKey(Id))
+                    return idToDevice[Id];
+                else
+                    return null;
+            }
         }
 
         /// <summary>
@@ -328,7 +331,7 @@ namespace TuyaSmart.Device
             {
                 lock (idToDevice)
                 {
-                    foreach (var deviceId in idsMissingFromCloud)
+                    foreach (var deviceId in idsMissingFromCloud.ToList())
                     {
                         if (idToDevice.ContainsKey(deviceId) && DateTime.UtcNow - idToDevice[deviceId].LastStatusUpdateTime > TuyaDeviceTimeoutTime)
                         {
@@ -336,9 +339,16 @@ namespace TuyaSmart.Device
                             currentDevice?.Dispose();
                             idToDevice.Remove(deviceId);
                         }
+                        else
+                        {
+                            idsMissingFromCloud.Remove(deviceId); // kept, so not removed
+                        }
                     }
                 }
-                DevicesRemoved?.Invoke(this, idsMissingFromCloud);
+                if (idsMissingFromCloud.Count > 0)
+                {
+                    DevicesRemoved?.Invoke(this, idsMissingFromCloud);
+                }
             }
 
             if (idsMissingFromDeviceInfo.Count > 0)
@@ -395,7 +405,7 @@ namespace TuyaSmart.Device
             Console.WriteLine("SyncDevices invoking event");
             DevicesSynchronized?.Invoke(this, new Tuple<bool, string>(idsMissingFromDeviceInfo.Count > 0 || idsMissingFromCloud.Count > 0, rawJson));
             Console.WriteLine("SyncDevices completed");
-            return (true, newIds.Count, idsMissingFromDeviceInfo.Count, idsMissingFromCloud.Count, ++SyncronizationSuccessCount, rawJson);
+            return (true, oldIds.Count, idsMissingFromDeviceInfo.Count, idsMissingFromCloud.Count, ++SyncronizationSuccessCount, rawJson);
         }
 
         Dictionary<string, Dictionary<string, object>> CloudDeviceListToDictionary(object data, string key)
@@ -665,8 +675,9 @@ namespace TuyaSmart.Device
             {
                 return new TuyaDevice(this, productInfo, deviceInfo, version, ipAddress);
             }
-            catch
+            catch (Exception ex)
             {
+                Console.WriteLine("CreateDeviceFromBeaconInfo exception {0}", ex);
                 return null;
             }
         }
@@ -709,6 +720,6 @@ namespace TuyaSmart.Device
             new Lazy<TuyaDevices>(() => new TuyaDevices());
         #endregion
 
-        private static readonly HashSet<string> requiredBeaconData = new HashSet<string> { "ip", "gwId", "productKey" };
+        private static readonly HashSet<string> requiredBeaconData = new HashSet<string> { "ip", "gwId", "productKey", "version" };
     }
 }
