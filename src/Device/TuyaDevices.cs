@@ -562,22 +562,9 @@ namespace TuyaSmart.Device
 
         async Task UpdateProductInfos(string productKey, Task<Dictionary<string, object>> task)
         {
-            Dictionary<string, object> result = null;
-            try
-            {
-                result = await task.ConfigureAwait(false);
-            }
-            catch
-            {
-                // the caller that awaits the task sees the error
-            }
+            var result = await ResultOrForget(task, productInfosTasks, productKey).ConfigureAwait(false);
             if (result == null)
             {
-                // not kept, so that the next request asks the cloud again
-                lock (productInfosTasks)
-                {
-                    productInfosTasks.Remove(productKey);
-                }
                 return;
             }
             lock (productInfos)
@@ -632,6 +619,25 @@ namespace TuyaSmart.Device
 
         async Task UpdateDeviceInfos(string gwId, Task<Dictionary<string, object>> task)
         {
+            var result = await ResultOrForget(task, deviceInfosTasks, gwId).ConfigureAwait(false);
+            if (result == null)
+            {
+                return;
+            }
+            lock (deviceInfos)
+            {
+                deviceInfos[gwId] = result;
+            }
+        }
+
+        /// <summary>
+        /// Awaits a cloud request of the caches. A failed or empty one (null) is taken out of the
+        /// tasks, so that the next request asks the cloud again; the caller that awaits the task
+        /// itself sees its error.
+        /// </summary>
+        static async Task<Dictionary<string, object>> ResultOrForget(Task<Dictionary<string, object>> task,
+            Dictionary<string, Task<Dictionary<string, object>>> tasks, string key)
+        {
             Dictionary<string, object> result = null;
             try
             {
@@ -639,21 +645,16 @@ namespace TuyaSmart.Device
             }
             catch
             {
-                // the caller that awaits the task sees the error
+                // seen by the caller that awaits the task
             }
             if (result == null)
             {
-                // not kept, so that the next request asks the cloud again
-                lock (deviceInfosTasks)
+                lock (tasks)
                 {
-                    deviceInfosTasks.Remove(gwId);
+                    tasks.Remove(key);
                 }
-                return;
             }
-            lock (deviceInfos)
-            {
-                deviceInfos[gwId] = result;
-            }
+            return result;
         }
 
         TuyaDevice CreateDeviceFromCloud(Dictionary<string, object> deviceInfo)
