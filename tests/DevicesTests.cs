@@ -166,7 +166,7 @@ namespace TuyaSmart.Tests
             Assert.Equal("ff0000", dataPoints[4].ProcessUpdate(null, "ff0000").Item3);
             Assert.Throws<FormatException>(() => dataPoints[2].ProcessUpdate(null, "bright"));
 
-            var updates = dataPoints.ProceessUpdates(null, new Dictionary<string, object> { ["1"] = false, ["2"] = 128L, ["x"] = 1, ["9"] = 1 });
+            var updates = dataPoints.ProcessUpdates(null, new Dictionary<string, object> { ["1"] = false, ["2"] = 128L, ["x"] = 1, ["9"] = 1 });
             Assert.Equal(new[] { 1 }, updates.Select(u => u.Item1));
         }
 

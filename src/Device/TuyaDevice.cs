@@ -191,7 +191,7 @@ namespace TuyaSmart.Device
         {
             if (deviceInfo.ContainsKey("dps"))
             {
-                var keyValuePairs = TuyaDeviceDataPoints.ProceessUpdates(this, deviceInfo["dps"]);
+                var keyValuePairs = TuyaDeviceDataPoints.ProcessUpdates(this, deviceInfo["dps"]);
                 if (keyValuePairs == null)
                     return;
 
@@ -577,7 +577,7 @@ namespace TuyaSmart.Device
                     return;
 
                 var dps = fromMqtt ? status["data"]["dps"] : status["dps"];
-                var changes = TuyaDeviceDataPoints.ProceessUpdates(this, dps);
+                var changes = TuyaDeviceDataPoints.ProcessUpdates(this, dps);
                 if (changes == null)
                     return;
 

@@ -128,7 +128,7 @@ namespace TuyaSmart.Device
         /// Returns null, not an empty list, when nothing changed. Non-numeric keys and unknown
         /// indices are skipped. A null value in dps would throw at ToString.
         /// </summary>
-        internal IList<Tuple<int, object, object>> ProceessUpdates(TuyaDevice tuyaDevice,Dictionary<string, object> dps)
+        internal IList<Tuple<int, object, object>> ProcessUpdates(TuyaDevice tuyaDevice,Dictionary<string, object> dps)
         {
             List<Tuple<int, object, object>> ret = null;
             foreach (var kvp in dps)
