@@ -163,9 +163,9 @@ namespace TuyaSmart.Device
             {
                 if (tuyaDeviceDataPoint.DataPointType == TuyaDeviceDataPointTypeEnum.Command)
                     continue;
-                var (noChanges,priorValue,newValue) = tuyaDeviceDataPoint.GetChange(tuyaDevice);
+                var (hasChange,priorValue,newValue) = tuyaDeviceDataPoint.GetChange(tuyaDevice);
                 // Skips a point when GetChange's first flag is false, unless All was requested.
-                if(!noChanges && whichDataPoints != TuyaDeviceApplyDataPointsEnum.All)
+                if(!hasChange && whichDataPoints != TuyaDeviceApplyDataPointsEnum.All)
                     continue;
                if(ret == null)
                     ret = new List<Tuple<int, object, object>>();
