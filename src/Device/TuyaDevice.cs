@@ -27,7 +27,7 @@ namespace TuyaSmart.Device
         private string ipAddress;
 
         [NonSerialized]
-        internal (TuyaDeviceTcpClientService Client, CancellationTokenSource TokenSource, bool SentMessage, long TryCount) tcpClient;
+        internal (TuyaDeviceTcpClientService Client, CancellationTokenSource TokenSource, bool Verified, long TryCount) tcpClient;
 
         [NonSerialized]
         private TuyaDevices tuyaDevices;
@@ -136,7 +136,7 @@ namespace TuyaSmart.Device
                 if (tcpClient.Client != null)
                 {
                     tcpClient.TokenSource.Cancel();
-                    tcpClient.SentMessage = false;
+                    tcpClient.Verified = false;
                 }
             }, null);
 
@@ -354,7 +354,7 @@ namespace TuyaSmart.Device
         public void HandleClientConnected(IClientService senderObj, ClientInfo info)
         {
             Console.WriteLine("Device {0} TCP connected", Id);
-            tcpClient.SentMessage = false;
+            tcpClient.Verified = false;
             tcpClient.TryCount = 0;
             Task.Run(() => SendTcpHeartbeat());
         }
@@ -381,7 +381,7 @@ namespace TuyaSmart.Device
         public void HandleClientDisconnected(IClientService senderObj, ClientInfo info)
         {
             Console.WriteLine("Device {0} TCP connection disconnected", Id);
-            tcpClient.SentMessage = false;
+            tcpClient.Verified = false;
             tcpClient.TryCount = 0;
 
             if (info.CancellationToken.IsCancellationRequested)
@@ -477,7 +477,7 @@ namespace TuyaSmart.Device
 
         private async Task<bool> SendTcpData(byte[] data, bool verifyDevice)
         {
-            if ((verifyDevice && !tcpClient.SentMessage)
+            if ((verifyDevice && !tcpClient.Verified)
                 || tcpClient.Client == null || !tcpClient.Client.Connected)
                 return false;
 
@@ -556,7 +556,7 @@ namespace TuyaSmart.Device
                 // A status carrying this device's own id confirms the link answers for this
                 // device; SendTcpData refuses verified sends (commands) until this flag is set,
                 // and connect and disconnect clear it again.
-                tcpClient.SentMessage = true;
+                tcpClient.Verified = true;
                 if (status.ContainsKey("s"))
                 {
                     lock (this)
