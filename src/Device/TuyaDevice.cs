@@ -125,7 +125,7 @@ namespace TuyaSmart.Device
         /// <summary>
         /// Starts at long.MinValue so the first sequence number received is always accepted.
         /// </summary>
-        public long SequenceNumber { get; private set; } = -9223372036854775808L;
+        public long SequenceNumber { get; private set; } = long.MinValue;
 
         protected TuyaDevice()
         {
