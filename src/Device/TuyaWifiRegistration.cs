@@ -167,10 +167,10 @@ namespace TuyaSmart.Device
             {
                 using (var udpClients = GetUdpClients())
                 {
-                    var totalAttemps = 0;
+                    var totalAttempts = 0;
                     var startTime = DateTime.UtcNow;
                     // Keeps repeating the whole interface sweep until 90 seconds pass or
-                    // cancellation, so totalAttemps grows across sweeps.
+                    // cancellation, so totalAttempts grows across sweeps.
                     while (!cancellationToken.IsCancellationRequested &&
                            Math.Abs((DateTime.UtcNow - startTime).TotalSeconds) < timeoutSeconds)
                     foreach (var udpClient in udpClients)
@@ -220,7 +220,7 @@ namespace TuyaSmart.Device
                             }
                             if (!cancellationToken.IsCancellationRequested)
                                 await Task.Delay(2000).ConfigureAwait(false);
-                            totalAttemps += attemptCount;
+                            totalAttempts += attemptCount;
                         }
                         catch (Exception ioe) when (ioe is IOException || ioe is SocketException)
                         {
@@ -229,7 +229,7 @@ namespace TuyaSmart.Device
                     }
 
                     // A cancelled run reports 0 even when passes were made.
-                    return cancellationToken.IsCancellationRequested ? 0 : totalAttemps;
+                    return cancellationToken.IsCancellationRequested ? 0 : totalAttempts;
                 }
             }
             catch (TaskCanceledException)
