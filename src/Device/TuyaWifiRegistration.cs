@@ -275,7 +275,7 @@ namespace TuyaSmart.Device
             byte crc = 0;
             for (var x = 0; x < len; x++)
             {
-                crc = (byte) calcrc_1byte((byte) (crc ^ p[x]));
+                crc = (byte) calcrc_1byte(crc ^ p[x]);
             }
 
             return crc;
