@@ -335,8 +335,7 @@ namespace TuyaSmart.Device
                     {
                         if (idToDevice.ContainsKey(deviceId) && DateTime.UtcNow - idToDevice[deviceId].LastStatusUpdateTime > TuyaDeviceTimeoutTime)
                         {
-                            TuyaDevice currentDevice = GetDeviceById(deviceId);
-                            currentDevice?.Dispose();
+                            GetDeviceById(deviceId)?.Dispose();
                             idToDevice.Remove(deviceId);
                         }
                         else
@@ -453,8 +452,7 @@ namespace TuyaSmart.Device
                 }
             }
 
-            var productInfoTask = GetProductInfo(productKey);
-            Dictionary<string, object> productInfo = await productInfoTask.ConfigureAwait(false);
+            Dictionary<string, object> productInfo = await GetProductInfo(productKey).ConfigureAwait(false);
 
             if (productInfo == null)
             {
@@ -469,8 +467,7 @@ namespace TuyaSmart.Device
                 }
             }
 
-            var deviceInfoTask = GetDeviceInfo(gwId);
-            Dictionary<string, object> deviceInfo = await deviceInfoTask.ConfigureAwait(false);
+            Dictionary<string, object> deviceInfo = await GetDeviceInfo(gwId).ConfigureAwait(false);
 
             if (deviceInfo == null)
             {
